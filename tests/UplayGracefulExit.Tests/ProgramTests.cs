@@ -124,6 +124,7 @@ namespace UplayGracefulExit.Tests
             Assert.Equal(0, code);
             int closing = log.IndexOf("Closing uplay_start titled [Uplay login] with WM_CLOSE message...");
             Assert.True(log.IndexOf("upc.exe idle for 5 sec") < closing);
+            Assert.DoesNotContain("upc.exe idle for 6 sec", log);
             Assert.True(closing < log.IndexOf("Uplay terminated."));
             string[] lines = log.TrimEnd().Split('\n');
             Assert.EndsWith("- Uplay quit!", lines[lines.Length - 2]);
@@ -140,6 +141,7 @@ namespace UplayGracefulExit.Tests
 
             Assert.Contains("upc.exe idle for 0 sec", log);
             Assert.True(log.IndexOf("upc.exe idle for 10 sec") < log.IndexOf("Terminating Uplay forcefully..."));
+            Assert.DoesNotContain("upc.exe idle for 11 sec", log);
             Assert.Contains("Uplay terminated.", log);
             Assert.True(upc.WaitForExit(5000));
         }

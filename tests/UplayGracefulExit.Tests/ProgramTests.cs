@@ -16,7 +16,8 @@ namespace UplayGracefulExit.Tests
 
         string Settings => Path.Combine(dir, @"xdg\Ubisoft Game Launcher\settings.yaml");
         string UserFile => Path.Combine(dir, @"xdg\Ubisoft Game Launcher\user.dat");
-        string Window => Path.Combine(dir, "windows", "uplay_start");
+        string WindowDir => Path.Combine(dir, "windows");
+        string Window => Path.Combine(WindowDir, "uplay_start");
 
         static string FindRoot()
         {
@@ -29,7 +30,7 @@ namespace UplayGracefulExit.Tests
         void StartUpc(params string[] args)
         {
             var start = new ProcessStartInfo(Path.Combine(Root, "stubs", "upc"), args);
-            start.Environment["USER32_STUB_DIR"] = Path.Combine(dir, "windows");
+            start.Environment["USER32_STUB_DIR"] = WindowDir;
             upc = Process.Start(start);
             if (args.Length > 1)
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(Window), 5000));
@@ -52,7 +53,7 @@ namespace UplayGracefulExit.Tests
                 start.ArgumentList.Add(mode);
             start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
             start.Environment["XDG_DATA_HOME"] = Path.Combine(dir, "xdg");
-            start.Environment["USER32_STUB_DIR"] = Path.Combine(dir, "windows");
+            start.Environment["USER32_STUB_DIR"] = WindowDir;
             start.Environment["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs");
             using (Process program = Process.Start(start))
             {

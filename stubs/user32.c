@@ -2,7 +2,8 @@
    GetWindowText and PostMessage, and kernel32.dll's GetLastError (built as libuser32.so and
    libkernel32.so, one library under two names). A window is a file in $USER32_STUB_DIR
    (default /tmp/user32-stub) named after its window class: first line the owner's process id,
-   the rest its caption. A window dies with its owner. */
+   the rest its caption. A window dies with its owner, and PostMessage hands WM_CLOSE to the owner
+   as SIGUSR1. */
 #include <errno.h>
 #include <signal.h>
 #include <stdio.h>
@@ -80,14 +81,17 @@ int GetWindowTextLength(void *hWnd)
 int PostMessage(void *hWnd, unsigned int Msg, int wParam, int lParam)
 {
     char path[4096];
+    long pid = 0;
     FILE *f = open_window(hWnd, path, sizeof path);
     if (!f) {
         last_error = ERROR_INVALID_WINDOW_HANDLE;
         return 0;
     }
+    rewind(f);
+    fscanf(f, "%ld", &pid);
     fclose(f);
     if (Msg == WM_CLOSE)
-        unlink(path);
+        kill(pid, SIGUSR1);
     return 1;
 }
 

@@ -75,16 +75,19 @@ namespace UplayGracefulExit.Tests
             Directory.Delete(dir, true);
         }
 
-        [Fact]
-        public void ForgetUserDisablesRememberAndDeletesUserFile()
+        [Theory]
+        [InlineData("language: en\nremember: true\nuser: someone\n", "language: en\nremember: false\nuser: someone\n")]
+        [InlineData("language: en\r\nremember: true\r\n", "language: en\r\nremember: false\r\n")]
+        [InlineData("language: en\nremember: true", "language: en\nremember: false")]
+        public void ForgetUserDisablesRememberAndDeletesUserFile(string settings, string expected)
         {
-            File.WriteAllText(Settings, "language: en\nremember: true\nuser: someone\n");
+            File.WriteAllText(Settings, settings);
             File.WriteAllText(UserFile, "account");
 
             var (code, log) = Run("forget_user");
 
             Assert.Equal(0, code);
-            Assert.Equal("language: en\nremember: false\nuser: someone\n", File.ReadAllText(Settings));
+            Assert.Equal(expected, File.ReadAllText(Settings));
             Assert.False(File.Exists(UserFile));
             Assert.EndsWith("Complete!", log.TrimEnd());
         }
@@ -92,12 +95,12 @@ namespace UplayGracefulExit.Tests
         [Fact]
         public void ForgetUserExitsWith6WhenRememberCannotBeSwitchedOff()
         {
-            File.WriteAllText(Settings, "language: en\nremember: true");
+            File.WriteAllText(Settings, "language: en\nremember: true # stay signed in\n");
 
             var (code, log) = Run("forget_user");
 
             Assert.Equal(6, code);
-            Assert.Equal("language: en\nremember: true", File.ReadAllText(Settings));
+            Assert.Equal("language: en\nremember: true # stay signed in\n", File.ReadAllText(Settings));
             Assert.Contains("Failed to disable the 'remember' option", log);
         }
 
@@ -115,10 +118,12 @@ namespace UplayGracefulExit.Tests
             Assert.True(upc.WaitForExit(5000));
         }
 
-        [Fact]
-        public void MonitoringClosesIdleLoginWindowThenTerminatesUplay()
+        [Theory]
+        [InlineData("close")]
+        [InlineData("ignore-close")]
+        public void MonitoringClosesIdleLoginWindowThenTerminatesUplay(string onClose)
         {
-            StartUpc("0", "Uplay login");
+            StartUpc("0", "Uplay login", onClose);
 
             var (code, log) = Run();
 

@@ -251,6 +251,7 @@ namespace UplayGracefulExit
                                     Log("Error: " + GetLastError());
                                 }
 
+                                break;
                             }
 
                         }
@@ -282,7 +283,7 @@ namespace UplayGracefulExit
                     {
                         Log("'remember' option is enabled in the config file");
 
-                        text = new Regex("remember: true" + Environment.NewLine, RegexOptions.Singleline).Replace(text, "remember: false" + Environment.NewLine);
+                        text = new Regex("remember: true(?=\r?$)", RegexOptions.Multiline).Replace(text, "remember: false");
 
                         if (!text.Contains("remember: true"))
                         {

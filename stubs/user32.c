@@ -24,8 +24,9 @@ static void window_path(char *path, size_t size, const char *class_name)
     snprintf(path, size, "%s/%s", dir ? dir : "/tmp/user32-stub", class_name);
 }
 
-/* Opens the window of a handle, or gives NULL when it is gone (a stale file is removed). */
-static FILE *open_window(void *hWnd, char *path, size_t size)
+/* Opens the window of a handle, or gives NULL when it is gone (a stale file is removed); the
+   owner's process id goes to *owner when owner is not NULL. */
+static FILE *open_window(void *hWnd, char *path, size_t size, long *owner)
 {
     long i = (long)hWnd - 1, pid = 0;
     if (i < 0 || i >= class_count)
@@ -37,6 +38,8 @@ static FILE *open_window(void *hWnd, char *path, size_t size)
         unlink(path);
         return NULL;
     }
+    if (owner)
+        *owner = pid;
     return f;
 }
 
@@ -48,7 +51,7 @@ void *FindWindow(const char *lpClassName, const char *lpWindowName)
         i++;
     if (i == class_count && class_count < 64)
         classes[class_count++] = strdup(lpClassName);
-    FILE *f = open_window((void *)(i + 1), path, sizeof path);
+    FILE *f = open_window((void *)(i + 1), path, sizeof path, NULL);
     if (!f)
         return NULL;
     fclose(f);
@@ -59,7 +62,7 @@ int GetWindowText(void *hWnd, char *lpString, int nMaxCount)
 {
     char path[4096];
     int n = 0, c;
-    FILE *f = open_window(hWnd, path, sizeof path);
+    FILE *f = open_window(hWnd, path, sizeof path, NULL);
     if (!f)
         return 0;
     while ((c = fgetc(f)) != EOF && c != '\n')
@@ -82,13 +85,11 @@ int PostMessage(void *hWnd, unsigned int Msg, int wParam, int lParam)
 {
     char path[4096];
     long pid = 0;
-    FILE *f = open_window(hWnd, path, sizeof path);
+    FILE *f = open_window(hWnd, path, sizeof path, &pid);
     if (!f) {
         last_error = ERROR_INVALID_WINDOW_HANDLE;
         return 0;
     }
-    rewind(f);
-    fscanf(f, "%ld", &pid);
     fclose(f);
     if (Msg == WM_CLOSE)
         kill(pid, SIGUSR1);

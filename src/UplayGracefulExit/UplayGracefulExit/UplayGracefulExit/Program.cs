@@ -211,7 +211,7 @@ namespace UplayGracefulExit
                         Log("uplay_start window detected");
                         Log("Checking if upc.exe is idle...");
 
-                        int nor_int = 0;
+                        int window_idle_secs = 0;
 
                         while (true)
                         {
@@ -221,12 +221,12 @@ namespace UplayGracefulExit
                                 break;
                             }
 
-                            nor_int = GetNumberOfSubsequentIntervalsInactive(nor_int);
+                            window_idle_secs = GetNumberOfSubsequentIntervalsInactive(window_idle_secs);
 
-                            if(nor_int == -1)
+                            if(window_idle_secs == -1)
                                 break;
 
-                            if (nor_int == 5)
+                            if (window_idle_secs == 5)
                             {
                                 Log("upc.exe stayed idle for more than 5 seconds");
                                 Log("Finding and closing uplay_start window...");
